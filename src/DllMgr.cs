@@ -1,5 +1,3 @@
-using IMTAdvanceAlign;
-using UTImage_CrtDll;
 
 namespace UT_Registration
 {

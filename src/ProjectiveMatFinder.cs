@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using IPPPoint2D_32f = System.Drawing.PointF;
-using DLLCfg;
 using System.Runtime.InteropServices;
 
 namespace UT_Registration
