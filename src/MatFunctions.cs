@@ -359,7 +359,11 @@ namespace UT_Registration
                     }
                     else
                     {
-                        s = u[0,0];
+                        // No b stands for the identity, so x receives the whole n x m result.
+                        for (i = 0; i < n; ++i)
+                            for (int k = 0; k < m; ++k)
+                                x[i * m + k] += u[k, j] * wj * v[j, i];
+                        continue;
                     }
                     s *= wj;
 

@@ -69,4 +69,23 @@ public class MatFunctionsTests
             }
         }
     }
+
+    [Fact]
+    public void InverseAndBackSubstitutionSolve()
+    {
+        double[,] a = { { 4, 1, 0.5 }, { 1, 3, 0.2 }, { 0.5, 0.2, 2 } };
+        double[,] inv = new double[3, 3], product;
+        MatFunctions.InvertMat(a, ref inv);
+        MatFunctions.MulMat(a, inv, out product);
+        for (int i = 0; i < 3; i++)
+            for (int j = 0; j < 3; j++)
+                Assert.Equal(i == j ? 1 : 0, product[i, j], 1e-4);
+
+        double[] w, b = { 1, -2, 3 }, x = new double[3], ax;
+        double[,] v;
+        MatFunctions.Jacobi((double[,])a.Clone(), out w, out v);
+        MatFunctions.SVBkSb(3, 3, w, 1, v, v, b, ref x);
+        MatFunctions.MulMat(a, x, out ax, false);
+        Assert.Equal(b, ax, (p, q) => System.Math.Abs(p - q) < 1e-9);
+    }
 }
