@@ -25,8 +25,8 @@ namespace UT_Registration
             // last Find call set; FindInliers reads computeErr during the search.
             this.runKernel = RunProjectiveKernel;
             this.computeErr = ComputeProjectiveError;
-            // useLM is passed as true, but FindModel never reads it, so no Levenberg-Marquardt
-            // refinement runs on the returned model.
+            // useLM is passed as true, so FindModel refines the model on the inliers with
+            // Levenberg-Marquardt.
             return FindModel(ransacReprojThreshold, pt1, pt2, error, maxIters, confidence, out confidenceResult, true, RANSACPt1, RANSACPt2, quadrantGoldList, quadrantInspectList, quadrantErrorList, out ransacOptimalModel);
         }
 
@@ -83,6 +83,8 @@ namespace UT_Registration
             // doubles.
             errSum = errSum / RANSACPt1.Count;
             inlierErrors.Sort();
+            if (useLM)
+                LMSolve(RANSACPt1, RANSACPt2, maxIters, mdl);
 
             return mdl;
         }
@@ -191,7 +193,7 @@ namespace UT_Registration
 
             if (ComputeLMErr(pt1, pt2, Hh, ref rrr, ref JJJ, true) == false) return -1;
 
-            double errmnow = MatFunctions.Norm(rrr, 2);
+            double errmnow = Math.Pow(MatFunctions.Norm(rrr, 2), 2);
 
             int IterationEvaluate = 2;
 
@@ -240,7 +242,7 @@ namespace UT_Registration
 
                 IterationEvaluate++;
 
-                double groumDemage = MatFunctions.Norm(rrrh, 2);
+                double groumDemage = Math.Pow(MatFunctions.Norm(rrrh, 2), 2);
 
                 double[] c;
                 MatFunctions.MulMat(JTJ, dH, -1, JTr, 2, out c);//c = JTJ*dH*-1 + JTr*2;
@@ -326,7 +328,7 @@ namespace UT_Registration
             double[,] srcu;
 
             MatFunctions.Jacobi(src_temp, out srcw, out srcu);
-            MatFunctions.SVBkSb(n, n, srcw, 0, srcu, srcu, src2, ref dst);
+            MatFunctions.SVBkSb(n, n, srcw, 1, srcu, srcu, src2, ref dst);
         }
 
         private static bool ComputeLMErr(List<IPPPoint2D_32f> pt1, List<IPPPoint2D_32f> pt2, double[] param, ref double[] err, ref double[,] J, bool needJ)
@@ -502,9 +504,9 @@ namespace UT_Registration
                     double[] err2;
                     int inlierCount = FindInliers(pt1, pt2, kernelModel, out inlierMask, out err2, ransacReprojThreshold);
                     double meanErr = err2.Average();
-                    // Candidates are ranked by mean error over all points, not by inlier count, so
-                    // one outlier-heavy model can lose to a tighter one with fewer inliers.
-                    if (meanErr < lastMeanErr)
+                    // Candidates are ranked by inlier count; the mean error over all points only
+                    // breaks a tie.
+                    if (inlierCount > maxInliers || (inlierCount == maxInliers && meanErr < lastMeanErr))
                     {
                         bestMask = inlierMask;
                         bestModel = kernelModel;

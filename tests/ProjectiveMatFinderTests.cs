@@ -15,6 +15,93 @@ public class ProjectiveMatFinderTests
         return points;
     }
 
+    static List<List<PointF>> NoSections()
+    {
+        return new List<List<PointF>>();
+    }
+
+    // 40 pairs over 500 x 400 with up to 0.3 px of noise; every eighth gold point is moved by (60, -45).
+    static void NoisyScene(out List<PointF> inspect, out List<PointF> gold, out List<float> error)
+    {
+        var rnd = new System.Random(9);
+        inspect = new List<PointF>();
+        error = new List<float>();
+        for (int i = 0; i < 40; i++)
+        {
+            inspect.Add(new PointF((float)(rnd.NextDouble() * 500), (float)(rnd.NextDouble() * 400)));
+            error.Add(0);
+        }
+        ProjectiveMatFinder.WarpPoints(inspect, out gold, H);
+        for (int i = 0; i < 40; i++)
+        {
+            float dx = (float)(rnd.NextDouble() * 0.4 - 0.2), dy = (float)(rnd.NextDouble() * 0.4 - 0.2);
+            if (i % 8 == 0)
+            {
+                dx += 60;
+                dy -= 45;
+            }
+            gold[i] = new PointF(gold[i].X + dx, gold[i].Y + dy);
+        }
+    }
+
+    static double[] FindHomography(bool sections, double threshold, double confidence, out List<PointF> inspect, out List<PointF> gold,
+                                   out List<PointF> in1, out List<PointF> in2, out OptimalModel best)
+    {
+        List<float> error;
+        NoisyScene(out inspect, out gold, out error);
+        var quadrantGold = NoSections();
+        var quadrantInspect = NoSections();
+        var quadrantError = new List<List<float>>();
+        for (int q = 0; sections && q < 4; q++)
+        {
+            quadrantGold.Add(new List<PointF>());
+            quadrantInspect.Add(new List<PointF>());
+            quadrantError.Add(new List<float>());
+            for (int i = 0; i < 40; i++)
+                if ((inspect[i].X < 250 ? 0 : 1) + (inspect[i].Y < 200 ? 0 : 2) == q)
+                {
+                    quadrantGold[q].Add(gold[i]);
+                    quadrantInspect[q].Add(inspect[i]);
+                    quadrantError[q].Add(error[i]);
+                }
+        }
+        in1 = new List<PointF>();
+        in2 = new List<PointF>();
+        double confidenceResult;
+        return new ProjectiveMatFinder().FindHomography(inspect, gold, error, threshold, 2000, confidence, out confidenceResult,
+            in1, in2, quadrantGold, quadrantInspect, quadrantError, out best);
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void HomographyLeavesOutliersOutAndIsRefinedToTheNoise(bool sections)
+    {
+        List<PointF> inspect, gold, in1, in2;
+        OptimalModel best;
+        double[] model = FindHomography(sections, 9, 0.99, out inspect, out gold, out in1, out in2, out best);
+
+        Assert.Equal(35, in1.Count);
+        Assert.Equal(35, best.inlierNumber);
+        for (int i = 0; i < 40; i++)
+            Assert.Equal(i % 8 != 0, in1.Contains(inspect[i]) && in2.Contains(gold[i]));
+        // Refined by least squares on the inliers, the model fits them at least as well as H does.
+        double[] err, errH;
+        ProjectiveMatFinder.ComputeProjectiveError(in1, in2, model, out err);
+        ProjectiveMatFinder.ComputeProjectiveError(in1, in2, H, out errH);
+        Assert.True(System.Linq.Enumerable.Average(err) <= System.Linq.Enumerable.Average(errH));
+    }
+
+    [Fact]
+    public void ThresholdAndConfidenceOutOfRangeFallBack()
+    {
+        List<PointF> inspect, gold, in1, in2;
+        OptimalModel best;
+        FindHomography(false, 0, 1.5, out inspect, out gold, out in1, out in2, out best);
+        Assert.Equal(35, in1.Count);
+        Assert.Equal(0.99, best.Confidence);
+    }
+
     [Fact]
     public void WarpAndErrorsAgreeWithTheModel()
     {
@@ -61,7 +148,7 @@ public class ProjectiveMatFinderTests
         double confidence;
         OptimalModel best;
         double[] model = new ProjectiveMatFinder().FindHomography(inspect, gold, new List<float> { 0, 0, 0, 0, 0 }, 9, 100, 0.99, out confidence,
-            in1, in2, new List<List<PointF>>(), new List<List<PointF>>(), new List<List<float>>(), out best);
+            in1, in2, NoSections(), NoSections(), new List<List<float>>(), out best);
         Assert.Equal(new double[9], model);
         Assert.Empty(in1);
         Assert.Empty(in2);
