@@ -135,9 +135,7 @@ namespace UT_Registration
             err = new double[count];
             for (int i = 0; i < count; i++)
             {
-                // The shift is added to pt1, but RunXYKernel computes it as the mean of pt1 minus
-                // pt2. With both points at (10, 0) and (7, 0), the shift is 3 and the error is (10
-                // + 3 - 7)^2 = 36.
+                // The shift is added to pt1, as RunXYKernel computes it: the mean of pt2 minus pt1.
                 double x1 = pt1[i].X + model[0] - pt2[i].X;
                 double y1 = pt1[i].Y + model[1] - pt2[i].Y;
                 err[i] = (x1 * x1 + y1 * y1);
@@ -733,8 +731,8 @@ namespace UT_Registration
 
             for (int i = 0; i < count; i++)
             {
-                sumX += pt1[i].X - pt2[i].X;
-                sumY += pt1[i].Y - pt2[i].Y;
+                sumX += pt2[i].X - pt1[i].X;
+                sumY += pt2[i].Y - pt1[i].Y;
             }
             model = new double[2];
             // Empty input yields a zero shift and still reports success.

@@ -103,6 +103,31 @@ public class ProjectiveMatFinderTests
     }
 
     [Fact]
+    public void XYShiftLandsInspectionOnGoldAndLeavesOutliersOut()
+    {
+        List<PointF> inspect = Grid(40), gold = new List<PointF>();
+        var error = new List<float>();
+        for (int i = 0; i < 40; i++)
+        {
+            float dx = i % 8 == 0 ? 50 : 5.5f, dy = i % 8 == 0 ? 50 : -3;
+            gold.Add(new PointF(inspect[i].X + dx, inspect[i].Y + dy));
+            error.Add(0);
+        }
+        var in1 = new List<PointF>();
+        var in2 = new List<PointF>();
+        double confidence;
+        OptimalModel best;
+        double[] shift = new ProjectiveMatFinder().FindXYShift(inspect, gold, error, 9, 2000, 0.99, out confidence,
+            in1, in2, NoSections(), NoSections(), new List<List<float>>(), out best);
+
+        Assert.Equal(5.5, shift[0], 4);
+        Assert.Equal(-3, shift[1], 4);
+        Assert.Equal(35, in1.Count);
+        for (int i = 0; i < 40; i++)
+            Assert.Equal(i % 8 != 0, in1.Contains(inspect[i]) && in2.Contains(gold[i]));
+    }
+
+    [Fact]
     public void WarpAndErrorsAgreeWithTheModel()
     {
         List<PointF> inspect = Grid(3), gold;
