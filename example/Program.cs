@@ -10,7 +10,7 @@ class Program
     {
         double[] h = { 1.02, 0.05, 12, -0.03, 0.98, -7, 1e-4, -5e-5, 1 };
         var inspect = new List<PointF>();
-        var gold = new List<PointF>();
+        List<PointF> gold;
         var shifted = new List<PointF>();
         var error = new List<float>();
         for (int i = 0; i < 12; i++)
