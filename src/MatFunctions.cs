@@ -438,7 +438,8 @@ namespace UT_Registration
                 }
             }
 
-            for (; iter < mmaxit; iter++)
+            // A 1x1 matrix has no off-diagonal element and is already diagonal.
+            for (; iter < mmaxit && dim > 1; iter++)
             {
                 //find index (k,l) of pivot p/
 
