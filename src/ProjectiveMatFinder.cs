@@ -215,8 +215,7 @@ namespace UT_Registration
             double[] dH = new double[param_2_len];
 
             double[] rrrh = new double[ptLen * 2];
-            // Eight columns are hard-coded, which matches param_2_len only for a 9-element H.
-            double[,] JJJ2 = new double[ptLen * 2, 8];
+            double[,] JJJ2 = new double[ptLen * 2, param_2_len];
 
             while (true)
             {
