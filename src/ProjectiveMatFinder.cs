@@ -239,14 +239,14 @@ namespace UT_Registration
 
                 IterationEvaluate++;
 
-                double groumDemage = Math.Pow(MatFunctions.Norm(rrrh, 2), 2);
+                double errmtrial = Math.Pow(MatFunctions.Norm(rrrh, 2), 2);
 
                 double[] c;
                 MatFunctions.MulMat(JTJ, dH, -1, JTr, 2, out c);//c = JTJ*dH*-1 + JTr*2;
-                double tempa = Enumerable.Sum(Enumerable.Range(0, c.Length), (i => (dH[i] * c[i])));
+                double predictedDecrease = Enumerable.Sum(Enumerable.Range(0, c.Length), (i => (dH[i] * c[i])));
                 // rho is the ratio of actual to predicted decrease. The denominator is replaced by
                 // 1 when it falls below double epsilon, to avoid dividing by zero.
-                double rho = (errmnow - groumDemage) / (Math.Abs(tempa) > 2.220446049250313e-16 ? tempa : 1.0f);
+                double rho = (errmnow - errmtrial) / (Math.Abs(predictedDecrease) > 2.220446049250313e-16 ? predictedDecrease : 1.0f);
 
                 // A good fit halves the damping, and below nu it switches to pure Gauss-Newton
                 // (lamda = 0).
@@ -258,9 +258,9 @@ namespace UT_Registration
                 }
                 else if (rho < 0.25)
                 {
-                    double tempb = Enumerable.Sum(Enumerable.Range(0, c.Length), (i => (dH[i] * JTr[i])));
-                    double btemp = (groumDemage - errmnow) / (Math.Abs(tempb) > 2.220446049250313e-16 ? tempb : 1.0f) + 2;
-                    btemp = Math.Min(Math.Max(btemp, 2.0f), 10.0f);
+                    double stepDotJTr = Enumerable.Sum(Enumerable.Range(0, c.Length), (i => (dH[i] * JTr[i])));
+                    double lamdaScale = (errmtrial - errmnow) / (Math.Abs(stepDotJTr) > 2.220446049250313e-16 ? stepDotJTr : 1.0f) + 2;
+                    lamdaScale = Math.Min(Math.Max(lamdaScale, 2.0f), 10.0f);
 
                     // Coming back from pure Gauss-Newton, damping restarts at 1 over the largest
                     // diagonal entry of the inverse of JTJ, and nu is set to that value.
@@ -274,18 +274,18 @@ namespace UT_Registration
                         }
 
                         nu = lamda = 1.0 / maxval;
-                        btemp *= 0.5f;
+                        lamdaScale *= 0.5f;
                     }
 
-                    lamda *= btemp;
+                    lamda *= lamdaScale;
                 }
 
                 // The step is accepted only when the residual norm falls; otherwise the old
                 // parameters are kept and only lamda changes.
-                if (groumDemage < errmnow)
+                if (errmtrial < errmnow)
                 {
                     IterationEvaluate++;
-                    errmnow = groumDemage;
+                    errmnow = errmtrial;
                     Hh = Hhh;
                     Hhh = new double[param_2_len];
                     if (ComputeLMErr(pt1, pt2, Hh, ref rrr, ref JJJ, true) == false) return -1;
