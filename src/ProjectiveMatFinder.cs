@@ -95,16 +95,16 @@ namespace UT_Registration
             int count = ptIn.Count;
             for (int i = 0; i < count; i++)
             {
-                double x, y, z, ww, wy;
+                double x, y, z, wx, wy;
                 x = ptIn[i].X;
                 y = ptIn[i].Y;
                 // Point (x, y) maps to ((m0 x + m1 y + m2)/w, (m3 x + m4 y + m5)/w) with w = m6 x
                 // + m7 y + 1. This assumes model[8] was normalised to 1, as RunProjectiveKernel
                 // does.
                 z = 1 / (model[6] * x + model[7] * y + 1);
-                ww = (model[0] * x + model[1] * y + model[2]) * z;
+                wx = (model[0] * x + model[1] * y + model[2]) * z;
                 wy = (model[3] * x + model[4] * y + model[5]) * z;
-                ptOut.Add(new IPPPoint2D_32f((float)(ww), (float)(wy)));
+                ptOut.Add(new IPPPoint2D_32f((float)(wx), (float)(wy)));
             }
         }
 
