@@ -225,7 +225,6 @@ namespace UT_Registration
         public static void Eigen(double[,] src, ref double[] w, ref double[,] vt)
         {
             int n = src.GetLength(0);
-            double[,] a = src;
             ImgInfoF imgSrc = new ImgInfoF();
             imgSrc.width = n;
             imgSrc.height = n;
@@ -256,18 +255,18 @@ namespace UT_Registration
                 imgEVV.pImgMem = System.Runtime.InteropServices.Marshal.AllocHGlobal(imgEVV.rowpitch * imgEVV.height);
 
                 float* ptr;
-                ptr = (float*)(void*)(imgSrc.GetImagePtr());
+                ptr = (float*)imgSrc.GetImagePtr();
                 for (int i = 0; i < n; ++i)
                 {
                     for (int j = 0; j < n; ++j)
                     {
-                        ptr[j] = (float)a[i, j];
+                        ptr[j] = (float)src[i, j];
                     }
                     ptr += n;
                 }
                 IppCls.IppFunction.UTEigenValuesVectors(imgSrc, imgEV, imgEVV, imgEVe);
                 float* ptrf;
-                ptrf = (float*)(void*)(imgEVe.GetImagePtr());
+                ptrf = (float*)imgEVe.GetImagePtr();
                 for (int i = 0; i < n; ++i)
                 {
                     w[i] = ptrf[i];
@@ -276,7 +275,7 @@ namespace UT_Registration
                 float* ptr22;
 
                 //获得特征向量矩阵
-                ptr22 = (float*)(void*)(imgEVV.GetImagePtr());
+                ptr22 = (float*)imgEVV.GetImagePtr();
                 for (int i = 0; i < n; ++i)
                 {
                     for (int j = 0; j < n; ++j)
