@@ -514,10 +514,10 @@ namespace UT_Registration
                         pttoTemp.Clear();
                         ptfromTemp.AddRange(ptfrom1);
                         pttoTemp.AddRange(ptto1);
-                        confidenceResult = (double)inlierCount / (double)count;
+                        confidenceResult = (double)inlierCount / count;
                         // The iteration budget shrinks as the outlier ratio falls, and it never
                         // grows past the current iterCount.
-                        iterCount = RANSACUpdateNumIters(confidence, (double)(count - inlierCount) / (double)count, modelPoints, iterCount);
+                        iterCount = RANSACUpdateNumIters(confidence, (double)(count - inlierCount) / count, modelPoints, iterCount);
                         lastMeanErr = meanErr;
                     }
                 }
@@ -563,7 +563,7 @@ namespace UT_Registration
             denom = Math.Log(denom);
             // The formula is N = log(1-p) / log(1-(1-ep)^s). For p=0.99, ep=0.5, s=6: log 0.01 /
             // log(1-1/64) ≈ 293.
-            if (denom >= 0.0 || -num >= (double)maxIters * -denom)
+            if (denom >= 0.0 || -num >= maxIters * -denom)
             {
                 return maxIters;
             }
